@@ -22,7 +22,7 @@ namespace RenreVex.AutoUp.Detector
 
         public bool QuickCheck(Action<int, int, string> itemCheckCallback = null)
         {
-            var items = UpgradeInfo.FileItems.OrderBy(f => f.Size).AsEnumerable();
+            var items = (UpgradeInfo.FileItems ?? new List<FileItem>()).OrderBy(f => f.Size).AsEnumerable();
             int total = items.Count();
             int processed = 0;
 
@@ -51,7 +51,7 @@ namespace RenreVex.AutoUp.Detector
         {
             var result = true;
 
-            var groups = UpgradeInfo.FileItems.Balance(threadCount);
+            var groups = (UpgradeInfo.FileItems ?? new List<FileItem>()).Balance(threadCount);
             var tasks = new List<Task>();
             foreach (var group in groups)
             {
@@ -141,10 +141,10 @@ namespace RenreVex.AutoUp.Detector
 
         private string GetPathInBaseDir(string name)
         {
-            var root = Path.GetFullPath(BaseDir + "\\");
+            var root = Path.GetFullPath(BaseDir + Path.DirectorySeparatorChar);
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 root += Path.DirectorySeparatorChar;
-            var full = Path.GetFullPath(BaseDir + "\\" + name);
+            var full = Path.GetFullPath(BaseDir + Path.DirectorySeparatorChar + name);
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
     }
