@@ -94,6 +94,7 @@ namespace RenreVex.AutoUp.Detector
                         continue;
                     Directory.CreateDirectory(folder);
                 }
+            var errors = new List<Exception>();
             try
             {
                 if (UpgradeInfo.FileItems != null)
@@ -112,7 +113,7 @@ namespace RenreVex.AutoUp.Detector
                                 continue;
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception ex) { errors.Add(ex); continue; }
                         try
                         {
                             if (file.Length != item.Size)
@@ -122,7 +123,7 @@ namespace RenreVex.AutoUp.Detector
                                 continue;
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception ex) { errors.Add(ex); continue; }
                         try
                         {
                             if (file.GetMD5().ToBase64String() != item.Base64MD5)
@@ -131,12 +132,14 @@ namespace RenreVex.AutoUp.Detector
                                 continue;
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception ex) { errors.Add(ex); continue; }
                         handler.Pass(item, file);
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { errors.Add(ex); }
+            if (errors.Count > 0)
+                throw new AggregateException(errors);
         }
 
         private string GetPathInBaseDir(string name)

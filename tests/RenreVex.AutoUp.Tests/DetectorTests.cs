@@ -111,6 +111,13 @@ namespace RenreVex.AutoUp.Tests
             Assert.True(detector.QuickCheck());
             Assert.False(File.Exists(Path.Combine(root, "outside.txt")));
             Assert.False(Directory.Exists(Path.Combine(root, "folder")));
+
+            // A download that fails is reported, not passed.
+            var lost = Item("lost.txt", "lost");
+            File.Delete(new Uri(lost.Url).LocalPath);
+            detector.UpgradeInfo.FileItems.Add(lost);
+            Assert.Throws<AggregateException>(() => detector.Check());
+            Assert.False(File.Exists(Path.Combine(baseDir, "lost.txt")));
         }
 
         [Fact]

@@ -45,27 +45,29 @@ namespace RenreVex.AutoUp.Detector.Comparer
             {
                 tasks.Add(Task.Factory.StartNew(() =>
                 {
-                    var webClient = new WebClient();
-                    foreach (var item in items)
+                    using (var webClient = new WebClient())
                     {
-                        try
+                        foreach (var item in items)
                         {
-                            webClient.DownloadFile(item.Value.Url, item.Key);
-                        }
-                        catch (WebException ex)
-                        {
-                            if (ex.InnerException != null && ex.InnerException.GetType() == typeof(DirectoryNotFoundException))
+                            try
                             {
-                                new FileInfo(item.Key).Directory.Create();
                                 webClient.DownloadFile(item.Value.Url, item.Key);
                             }
-                            else
-                                throw ex;
-                        }
+                            catch (WebException ex)
+                            {
+                                if (ex.InnerException != null && ex.InnerException.GetType() == typeof(DirectoryNotFoundException))
+                                {
+                                    new FileInfo(item.Key).Directory.Create();
+                                    webClient.DownloadFile(item.Value.Url, item.Key);
+                                }
+                                else
+                                    throw ex;
+                            }
 
-                        if (item.Value.Base64MD5 != new FileInfo(item.Key).GetMD5().ToBase64String())
-                            throw new Exception("The downloaded file MD5 is incorrect. File: " + item.Key + ", Url: " + item.Value.Url);
-                        downloadCompleteCallback?.Invoke(item.Value);
+                            if (item.Value.Base64MD5 != new FileInfo(item.Key).GetMD5().ToBase64String())
+                                throw new Exception("The downloaded file MD5 is incorrect. File: " + item.Key + ", Url: " + item.Value.Url);
+                            downloadCompleteCallback?.Invoke(item.Value);
+                        }
                     }
                 }));
             }
