@@ -22,7 +22,7 @@ namespace RenreVex.AutoUp.Detector
 
         public bool QuickCheck(Action<int, int, string> itemCheckCallback = null)
         {
-            var items = (UpgradeInfo.FileItems ?? new List<FileItem>()).OrderBy(f => f.Size).AsEnumerable();
+            var items = (UpgradeInfo.FileItems ?? new List<FileItem>()).OrderBy(f => f.Size);
             int total = items.Count();
             int processed = 0;
 

@@ -9,9 +9,9 @@ namespace RenreVex.AutoUp.Detector.Comparer
 {
     public interface ICompareHandler
     {
-        void Missing(FileItem item, FileInfo @file);
-        void Changed(FileItem item, FileInfo @file);
-        void Pass(FileItem item, FileInfo @file);
+        void Missing(FileItem item, FileInfo file);
+        void Changed(FileItem item, FileInfo file);
+        void Pass(FileItem item, FileInfo file);
     }
 
     public class SimpleCompareHandler : ICompareHandler
@@ -23,17 +23,17 @@ namespace RenreVex.AutoUp.Detector.Comparer
             client = new WebClient();
         }
 
-        public virtual void Changed(FileItem item, FileInfo @file)
+        public virtual void Changed(FileItem item, FileInfo file)
         {
-            @file.Delete();
-            client.DownloadFile(item.Url, @file.FullName);
+            file.Delete();
+            client.DownloadFile(item.Url, file.FullName);
         }
 
-        public virtual void Missing(FileItem item, FileInfo @file)
+        public virtual void Missing(FileItem item, FileInfo file)
         {
             try
             {
-                client.DownloadFile(item.Url, @file.FullName);
+                client.DownloadFile(item.Url, file.FullName);
                 Thread.Sleep(100);
 
             }
@@ -41,15 +41,15 @@ namespace RenreVex.AutoUp.Detector.Comparer
             {
                 if (ex.InnerException != null && ex.InnerException.GetType() == typeof(DirectoryNotFoundException))
                 {
-                    @file.Directory.Create();
-                    client.DownloadFile(item.Url, @file.FullName);
+                    file.Directory.Create();
+                    client.DownloadFile(item.Url, file.FullName);
                 }
                 else
                     throw ex;
             }
         }
 
-        public virtual void Pass(FileItem item, FileInfo @file)
+        public virtual void Pass(FileItem item, FileInfo file)
         {
         }
     }
